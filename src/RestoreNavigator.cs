@@ -18,7 +18,6 @@ using System.Xml.Serialization;
 using System.Runtime.CompilerServices;
 using System.Xml.Linq;
 using System.Drawing.Drawing2D;
-using AutoClosingMessageBox;
 using System.Threading.Tasks;
 
 namespace VelraDex
