@@ -216,9 +216,9 @@ namespace VelraDex
 			else
 			{
 				var s3item = (S3BackupItem)selected_item.Tag;
-				// The index is extracted only when no copy is cached or the cached copy exists;
+				// The index is extracted only when no copy is cached or the cached copy is gone;
 				// the result is kept on the item and reused on later selections.
-				if(string.IsNullOrEmpty(s3item.TemporaryArchiveLocation) || File.Exists(s3item.TemporaryArchiveLocation))
+				if(string.IsNullOrEmpty(s3item.TemporaryArchiveLocation) || !File.Exists(s3item.TemporaryArchiveLocation))
 				{
 					AmazonS3Client S3Client = new AmazonS3Client(credential.ui, credential.getSecret, RegionEndpoint.USEast1);
 					var bucketName = credential.repo;
@@ -279,6 +279,7 @@ namespace VelraDex
 			var node = sender as TreeNode;
 			if(node == null) node = treeView1.SelectedNode;
 			if(node == null) return;
+			dl_active = true;
 
 			// Selected files are grouped by the archive that holds them, so each archive is opened
 			// for its own group.
@@ -292,6 +293,7 @@ namespace VelraDex
 			}
 			Form1.OpenExplorerWindow(Path.Combine(KnownFolders.GetPath(KnownFolder.Downloads), "Restore from " + GetSelectedArchive()));
 			WriteMessage("Download Complete");
+			dl_active = false;
 		}
 
 		async Task<bool> downloadItems(string archive, List<KeyValuePair<string, IndexInformation>> Files)
@@ -385,6 +387,11 @@ namespace VelraDex
 			return true;
 		}
 
+		private void exitToolStripMenuItem_Click(object sender, EventArgs e)
+		{
+			Close();
+		}
+
 		private void treeView_MouseClick(object sender, MouseEventArgs e)
 		{
 			if(e.Button == System.Windows.Forms.MouseButtons.Right)
@@ -451,6 +458,7 @@ namespace VelraDex
 			this.exitToolStripMenuItem.Name = "exitToolStripMenuItem";
 			this.exitToolStripMenuItem.Size = new System.Drawing.Size(92, 22);
 			this.exitToolStripMenuItem.Text = "Exit";
+			this.exitToolStripMenuItem.Click += new System.EventHandler(this.exitToolStripMenuItem_Click);
 			// 
 			// statusStrip1
 			// 
