@@ -91,9 +91,15 @@ namespace VelraDex
             }
             // Expects the part before '+' as year-month-day and the part after as at least four
             // digits of hour then minute, e.g. "2023-05-14+0930" gives 2023-05-14 09:30:00.
-            // Non-numeric parts throw FormatException and impossible dates throw
-            // ArgumentOutOfRangeException, so only the split counts are checked first.
-            return new DateTime(Convert.ToInt32(broken2[0]), Convert.ToInt32(broken2[1]), Convert.ToInt32(broken2[2]), Convert.ToInt32(broken[1].Substring(0, 2)), Convert.ToInt32(broken[1].Substring(2, 2)), 0);
+            // A shorter time, non-numeric parts or an impossible date give null.
+            try
+            {
+                return new DateTime(Convert.ToInt32(broken2[0]), Convert.ToInt32(broken2[1]), Convert.ToInt32(broken2[2]), Convert.ToInt32(broken[1].Substring(0, 2)), Convert.ToInt32(broken[1].Substring(2, 2)), 0);
+            }
+            catch(Exception e) when (e is FormatException || e is OverflowException || e is ArgumentOutOfRangeException)
+            {
+                return null;
+            }
 
         }
     }

@@ -13,6 +13,8 @@ namespace VelraDex.Tests
 		public void ListsLocalIndexThenBackupsNewestFirst()
 		{
 			Harness.PutBackups("list");
+			// A key whose time is cut short is no backup, and the rest are still listed.
+			Harness.PutArchive("list", "2024-01-04+11.zip", null);
 			Harness.LocalIndex(Harness.Index(("b.txt", Harness.Full)));
 			Window.Show("list", window =>
 			{

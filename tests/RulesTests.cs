@@ -31,6 +31,8 @@ namespace VelraDex.Tests
 			Assert.False(new S3BackupItem(new S3Object { Key = "MYPC/x/y/MYPC-2024-01-03+1145.bld" }).IsValidArchive);
 			Assert.False(new S3BackupItem(new S3Object { Key = "MYPC/MYPC-2024-01+1145.zip" }).IsValidArchive);
 			Assert.Null(S3BackupItem.GetDateFromArchiveName("2024-01-03.zip"));
+			Assert.Null(S3BackupItem.GetDateFromArchiveName("2024-Jan-03+1145.zip"));
+			Assert.Null(S3BackupItem.GetDateFromArchiveName("2024-02-30+1145.zip"));
 		}
 
 		[Fact]
