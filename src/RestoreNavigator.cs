@@ -331,9 +331,11 @@ namespace VelraDex
 					var archive_file = GetFileFromArchiveZip(archive_item, fromLocalPath);
 					if(File.Exists(archive_file))
 					{
-						// File.Move throws if the target already exists; the catch reports it on
-						// the status bar and goes on with the next file.
-						File.Move(archive_file, todownloadDirectory);
+						// File.Move throws if the target already exists; the extracted copy is then
+						// deleted, and the catch reports it on the status bar and goes on with the
+						// next file.
+						try { File.Move(archive_file, todownloadDirectory); }
+						finally { File.Delete(archive_file); }
 					}
 				}
 				catch(Exception e)
