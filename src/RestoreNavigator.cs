@@ -177,18 +177,14 @@ namespace VelraDex
 
 		void WriteMessage(string message, bool force_refresh = false)
 		{
-			MethodInvoker method = null;
 			// Calls from other threads are re-posted to the UI thread and then pass through the
 			// same throttle.
 			if(this.InvokeRequired)
 			{
-				if(method == null)
-					method = (MethodInvoker)delegate()
-					{
-						WriteMessage(message, force_refresh);
-					};
-
-				BeginInvoke((Delegate)method);
+				BeginInvoke((MethodInvoker)delegate()
+				{
+					WriteMessage(message, force_refresh);
+				});
 			}
 			else
 			{
