@@ -139,40 +139,38 @@ namespace VelraDex
 		}
 		private string GetLocalizedPath(KeyValuePair<string, IndexInformation> Item)
 		{
+			// Each Source is resolved once and cached. Order: an existing directory at the
+			// stored path, then a SourcePreCopyMap folder whose name equals Source, else
+			// Source itself as both name and path.
+			if(!source_map.ContainsKey(Item.Value.Source))
 			{
-				// Each Source is resolved once and cached. Order: an existing directory at the
-				// stored path, then a SourcePreCopyMap folder whose name equals Source, else
-				// Source itself as both name and path.
-				if(!source_map.ContainsKey(Item.Value.Source))
+				var dir = new DirectoryInfo(Item.Value.Source);
+				if(dir.Exists)
 				{
-					var dir = new DirectoryInfo(Item.Value.Source);
-					if(dir.Exists)
+					source_map.Add(Item.Value.Source, new { name = dir.Name, path = Item.Value.Source });
+				}
+				else
+				{
+					// search the backup list for this item.
+					foreach(var local_dir in settings.SourcePreCopyMap)
 					{
-						source_map.Add(Item.Value.Source, new { name = dir.Name, path = Item.Value.Source });
-					}
-					else
-					{
-						// search the backup list for this item.
-						foreach(var local_dir in settings.SourcePreCopyMap)
+						var dir_info = new DirectoryInfo(local_dir.path);
+						if(dir_info.Exists)
 						{
-							var dir_info = new DirectoryInfo(local_dir.path);
-							if(dir_info.Exists)
+							if(dir_info.Name == Item.Value.Source)
 							{
-								if(dir_info.Name == Item.Value.Source)
-								{
-									source_map.Add(Item.Value.Source, new { name = dir_info.Name, path = dir_info.FullName });
-									break;
-								}
+								source_map.Add(Item.Value.Source, new { name = dir_info.Name, path = dir_info.FullName });
+								break;
 							}
 						}
-						if(!source_map.ContainsKey(Item.Value.Source))
-						{
-							source_map.Add(Item.Value.Source, new { name = Item.Value.Source, path = Item.Value.Source });
-						}
+					}
+					if(!source_map.ContainsKey(Item.Value.Source))
+					{
+						source_map.Add(Item.Value.Source, new { name = Item.Value.Source, path = Item.Value.Source });
 					}
 				}
-				return Item.Key.Replace("\\\\?\\", "").TrimStart((string)source_map[Item.Value.Source].path);
 			}
+			return Item.Key.Replace("\\\\?\\", "").TrimStart((string)source_map[Item.Value.Source].path);
 		}
 
 		void WriteMessage(string message, bool force_refresh = false)
