@@ -78,14 +78,14 @@ namespace VelraDex
 
         public static DateTime? GetDateFromArchiveName(string ArchiveName)
         {
-            var broken = ArchiveName.Split('+');
-            if(broken.Length != 2)
+            var date_time_parts = ArchiveName.Split('+');
+            if(date_time_parts.Length != 2)
             {
                 return null;
             }
 
-            var broken2 = broken[0].Split('-');
-            if(broken2.Length != 3)
+            var date_parts = date_time_parts[0].Split('-');
+            if(date_parts.Length != 3)
             {
                 return null;
             }
@@ -94,7 +94,7 @@ namespace VelraDex
             // A shorter time, non-numeric parts or an impossible date give null.
             try
             {
-                return new DateTime(Convert.ToInt32(broken2[0]), Convert.ToInt32(broken2[1]), Convert.ToInt32(broken2[2]), Convert.ToInt32(broken[1].Substring(0, 2)), Convert.ToInt32(broken[1].Substring(2, 2)), 0);
+                return new DateTime(Convert.ToInt32(date_parts[0]), Convert.ToInt32(date_parts[1]), Convert.ToInt32(date_parts[2]), Convert.ToInt32(date_time_parts[1].Substring(0, 2)), Convert.ToInt32(date_time_parts[1].Substring(2, 2)), 0);
             }
             catch(Exception e) when (e is FormatException || e is OverflowException || e is ArgumentOutOfRangeException)
             {
