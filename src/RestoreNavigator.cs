@@ -317,8 +317,8 @@ namespace VelraDex
 				fromLocalPath = source_name + "/" + fromLocalPath;
 				// Output goes to Downloads\Restore from <archive>\<source>\<relative path>; the
 				// archive name comes from the list box selection at the time of download.
-				var todownloadDirectory = Path.Combine(KnownFolders.GetPath(KnownFolder.Downloads), "Restore from " + archive_name, source_name, localizedPath.Trim('\\'));
-				var fi = new FileInfo(todownloadDirectory);
+				var todownloadPath = Path.Combine(KnownFolders.GetPath(KnownFolder.Downloads), "Restore from " + archive_name, source_name, localizedPath.Trim('\\'));
+				var fi = new FileInfo(todownloadPath);
 				fi.Directory.Create();
 				try
 				{
@@ -328,13 +328,13 @@ namespace VelraDex
 						// File.Move throws if the target already exists; the extracted copy is then
 						// deleted, and the catch reports it on the status bar and goes on with the
 						// next file.
-						try { File.Move(archive_file, todownloadDirectory); }
+						try { File.Move(archive_file, todownloadPath); }
 						finally { File.Delete(archive_file); }
 					}
 				}
 				catch(Exception e)
 				{
-					WriteMessage($"Unable to restore {todownloadDirectory} {e.Message}");
+					WriteMessage($"Unable to restore {todownloadPath} {e.Message}");
 				}
 			}
 			return true;
@@ -342,11 +342,11 @@ namespace VelraDex
 
 		private string GetSelectedArchive()
 		{
-			var kk = "";
+			var archive_name = "";
 			dynamic selecteditem = listBox1.SelectedItem;
 			if(selecteditem is string)
 			{
-				kk = (string)selecteditem;
+				archive_name = (string)selecteditem;
 			}
 			else
 			{
@@ -355,12 +355,12 @@ namespace VelraDex
 				{
 					// The archive label is the last key segment up to its first dot, e.g.
 					// "a/b/2020.zip" gives "2020".
-					kk = s3item.S3_Key.Split('/').Last().Split('.').First();
+					archive_name = s3item.S3_Key.Split('/').Last().Split('.').First();
 				}
 				catch
-				{ kk = " cloud"; }
+				{ archive_name = " cloud"; }
 			}
-			return kk;
+			return archive_name;
 		}
 
 		async Task<bool> getTreeItem(TreeNode node, ConcurrentDictionary<string, List<KeyValuePair<string, IndexInformation>>> ToDownload)
@@ -369,16 +369,16 @@ namespace VelraDex
 			// a folder gathers every file beneath it.
 			if(node.Tag != null && node.Tag is KeyValuePair<string, IndexInformation>)
 			{
-				var kk = (KeyValuePair<string, IndexInformation>)node.Tag;
-				if(!ToDownload.ContainsKey(kk.Value.ContainedInArchive))
+				var file = (KeyValuePair<string, IndexInformation>)node.Tag;
+				if(!ToDownload.ContainsKey(file.Value.ContainedInArchive))
 				{
-					ToDownload.TryAdd(kk.Value.ContainedInArchive, new List<KeyValuePair<string, IndexInformation>>());
+					ToDownload.TryAdd(file.Value.ContainedInArchive, new List<KeyValuePair<string, IndexInformation>>());
 				}
-				ToDownload[kk.Value.ContainedInArchive].Add(kk);
+				ToDownload[file.Value.ContainedInArchive].Add(file);
 			}
-			foreach(TreeNode nnn in node.Nodes)
+			foreach(TreeNode child_node in node.Nodes)
 			{
-				await getTreeItem(nnn, ToDownload);
+				await getTreeItem(child_node, ToDownload);
 			}
 			return true;
 		}
